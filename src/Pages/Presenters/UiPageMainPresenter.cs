@@ -1,6 +1,5 @@
 using Launcher.Auth;
 using Launcher.UI.Architecture;
-using Launcher.UI.Legacy;
 using MHLab.Patch.Core.Utilities;
 using System;
 using System.Globalization;

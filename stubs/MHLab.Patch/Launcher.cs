@@ -70,7 +70,8 @@ namespace MHLab.Patch.Launcher.Scripts
 
             try
             {
-                _gameProcess.Kill(true);
+                // The kill runs off the main thread; a stop canceled before it starts leaves the game running.
+                await Task.Run(() => _gameProcess.Kill(true), cancellationToken);
                 await _gameProcess.WaitForExitAsync(cancellationToken);
                 return true;
             }

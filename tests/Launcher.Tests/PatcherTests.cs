@@ -107,6 +107,11 @@ namespace Launcher.Tests
 
             test.Until(() => test.Scene.Text("UpdateError") == FileInterferenceText);
             Assert.Equal("Update", test.Text("PlayButton"));
+
+            Directory.Delete(Path.Combine(test.Remote, "build"), true);
+            test.Click("PlayButton");
+            Assert.Equal("The update server cannot be reached: " + test.Remote, test.Text("UpdateError"));
+            Assert.Equal("Update", test.Text("PlayButton"));
         }
 
         [Fact]

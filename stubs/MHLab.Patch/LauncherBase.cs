@@ -111,7 +111,7 @@ namespace MHLab.Patch.Launcher.Scripts
 
         public bool HasCustomGameInstallPathConfigured()
         {
-            return File.Exists(CustomInstallPathFile) && !string.IsNullOrWhiteSpace(File.ReadAllText(CustomInstallPathFile));
+            return ReadCustomInstallPath() != null;
         }
 
         public bool TrySetCustomGameInstallPath(string gameInstallPath)
@@ -169,9 +169,7 @@ namespace MHLab.Patch.Launcher.Scripts
 
         public string GetGameInstallPath()
         {
-            return HasCustomGameInstallPathConfigured()
-                ? File.ReadAllText(CustomInstallPathFile).Trim()
-                : Path.Combine(GetLauncherRootPath(), DefaultInstallFolderName);
+            return ReadCustomInstallPath() ?? Path.Combine(GetLauncherRootPath(), DefaultInstallFolderName);
         }
 
         public string GetInstallIntegrityStatusText()
@@ -183,7 +181,8 @@ namespace MHLab.Patch.Launcher.Scripts
 
             try
             {
-                int damaged = ListRemoteFiles().Count(file => !IsFileIntact(file));
+                string installPath = GetGameInstallPath();
+                int damaged = ListRemoteFiles().Count(file => !IsFileIntact(installPath, file));
                 return damaged == 0 ? "Integrity status: OK" : $"Integrity status: {damaged} file(s) missing or changed";
             }
             catch (IOException exception)
@@ -241,7 +240,8 @@ namespace MHLab.Patch.Launcher.Scripts
                 else
                 {
                     OnUpdateRequired?.Invoke();
-                    files = await Task.Run(() => ListRemoteFiles().Where(file => !IsFileIntact(file)).ToList(), cts.Token);
+                    string installPath = GetGameInstallPath();
+                    files = await Task.Run(() => ListRemoteFiles().Where(file => !IsFileIntact(installPath, file)).ToList(), cts.Token);
                     verb = "Downloading";
                 }
 
@@ -275,13 +275,14 @@ namespace MHLab.Patch.Launcher.Scripts
         private async Task<List<string>> FindDamagedFilesAsync(CancellationToken cancellationToken)
         {
             List<string> files = await Task.Run(ListRemoteFiles, cancellationToken);
+            string installPath = GetGameInstallPath();
             var damaged = new List<string>();
             for (int i = 0; i < files.Count; i++)
             {
                 Data.CurrentLogText = "Verifying " + files[i];
                 OnValidationProgress?.Invoke(i + 1, files.Count, files[i]);
                 string file = files[i];
-                if (!await Task.Run(() => IsFileIntact(file), cancellationToken))
+                if (!await Task.Run(() => IsFileIntact(installPath, file), cancellationToken))
                 {
                     damaged.Add(file);
                 }
@@ -298,11 +299,12 @@ namespace MHLab.Patch.Launcher.Scripts
             Data.CurrentUpdateTotalBytes = total;
             Data.CurrentUpdateDownloadedBytes = 0;
             var buffer = new byte[ChunkSize];
+            string installPath = GetGameInstallPath();
             foreach (string file in files)
             {
                 Data.CurrentLogText = verb + " " + file;
                 string source = Path.Combine(RemoteBuildPath, file);
-                string target = Path.Combine(GetGameInstallPath(), file);
+                string target = Path.Combine(installPath, file);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 using (var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, true))
                 using (var output = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None, ChunkSize, true))
@@ -372,10 +374,17 @@ namespace MHLab.Patch.Launcher.Scripts
                 .ToList();
         }
 
-        private bool IsFileIntact(string file)
+        /// <summary>The custom install path kept under the launcher root, or null when none is set.</summary>
+        private string ReadCustomInstallPath()
+        {
+            string customPath = File.Exists(CustomInstallPathFile) ? File.ReadAllText(CustomInstallPathFile).Trim() : string.Empty;
+            return customPath.Length > 0 ? customPath : null;
+        }
+
+        private bool IsFileIntact(string installPath, string file)
         {
             var remote = new FileInfo(Path.Combine(RemoteBuildPath, file));
-            var installed = new FileInfo(Path.Combine(GetGameInstallPath(), file));
+            var installed = new FileInfo(Path.Combine(installPath, file));
             return installed.Exists && installed.Length == remote.Length && HashFile(installed).SequenceEqual(HashFile(remote));
         }
 

@@ -122,6 +122,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> Live = new List<GameObject>();
         private readonly List<Component> _components = new List<Component>();
         private readonly HashSet<Component> _awoken = new HashSet<Component>();
+        private bool _destroyed;
 
         public GameObject(string name)
         {
@@ -132,7 +133,7 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && Live.Contains(this) && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => activeSelf && !_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal IEnumerable<Component> Components => _components;
 
         public void SetActive(bool value)
@@ -236,6 +237,7 @@ namespace UnityEngine
                 }
             }
 
+            _destroyed = true;
             Live.Remove(this);
         }
 

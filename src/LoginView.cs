@@ -282,9 +282,9 @@ namespace Launcher.UI
         {
             SetLoggedOutState();
 
-            if (_loginStatusText != null)
+            if (_loginButtonText != null)
             {
-                _loginStatusText.text = _loginFailedText;
+                _loginButtonText.text = _loginFailedText;
             }
 
             Debug.LogWarning("[UiLoginPopup] Login failed: " + errorMessage);

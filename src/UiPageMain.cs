@@ -229,8 +229,8 @@ namespace Launcher.UI
 
         /// <summary>
         /// Ignored while a stop is already running. The finally block cleans up only if the flag is
-        /// still set, because CancelGameStopping or a process-exit event may already have cleared
-        /// it.
+        /// still set and the source is still this stop's, because CancelGameStopping or a
+        /// process-exit event may already have cleared it, and a later stop may have begun.
         /// </summary>
         public async UniTask BeginStopGameAsync()
         {
@@ -243,6 +243,7 @@ namespace Launcher.UI
             // Any leftover source is disposed before a new one replaces it.
             DisposeStopGameCts();
             _stopGameCts = new CancellationTokenSource();
+            CancellationTokenSource stopGameCts = _stopGameCts;
             SetPlayButtonState(false, _stoppingGameLabelText);
 
             try
@@ -251,9 +252,9 @@ namespace Launcher.UI
             }
             finally
             {
-                // When the flag was already cleared, the running-state refresh and label update
-                // are skipped here.
-                if (_isStoppingGame)
+                // When the flag was already cleared, or a later stop owns it, the running-state
+                // refresh and label update are skipped here.
+                if (_isStoppingGame && _stopGameCts == stopGameCts)
                 {
                     _isStoppingGame = false;
                     DisposeStopGameCts();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -151,6 +152,10 @@ namespace Launcher.Tests
             Assert.False(_view.WasCalled("SetProgressText"));
 
             _launcher.Raise("OnUpdateProgressTextChanged", " 99.5 % ");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            _launcher.Raise("OnUpdateProgressTextChanged", "99,5%");
+            CultureInfo.CurrentCulture = culture;
             Assert.False(_view.WasCalled("SetProgressCompleteState"));
             _launcher.Raise("OnUpdateProgressTextChanged", "100%");
             Assert.True((bool)_view.Last("SetProgressCompleteState"));

@@ -345,7 +345,7 @@ namespace Launcher.UI.Pages.Presenters
 
             if (float.TryParse(
                 trimmed,
-                NumberStyles.Float | NumberStyles.AllowThousands,
+                NumberStyles.Float,
                 CultureInfo.InvariantCulture,
                 out float parsedValue))
             {

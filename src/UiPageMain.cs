@@ -61,7 +61,6 @@ namespace Launcher.UI
         private bool _isStoppingGame;
         private bool _isValidating;
         private UiMainPendingPatchAction _pendingPatchActionAfterCancel;
-        private MHLab.Patch.Launcher.Scripts.Launcher _gameLauncher;
         private CancellationTokenSource _stopGameCts;
         private ILauncherUiFacade _launcherFacade;
         private IAuthFacade _authFacade;
@@ -86,7 +85,6 @@ namespace Launcher.UI
 
             if (_launcher != null)
             {
-                _gameLauncher = _launcher;
                 _launcherFacade = new LauncherBaseUiFacade(_launcher);
 
                 // An assigned progress bar is kept. The launcher data's bar is used only when none
@@ -96,13 +94,10 @@ namespace Launcher.UI
                     _progressBar = _launcher.Data.ProgressBar;
                 }
 
-                if (_gameLauncher != null)
-                {
-                    // Subscribing before the refresh means any running-state change the refresh
-                    // reports is already handled by this page.
-                    _gameLauncher.OnGameProcessStateChanged += OnGameProcessStateChanged;
-                    _gameLauncher.RefreshGameRunningState();
-                }
+                // Subscribing before the refresh means any running-state change the refresh
+                // reports is already handled by this page.
+                _launcher.OnGameProcessStateChanged += OnGameProcessStateChanged;
+                _launcher.RefreshGameRunningState();
             }
 
             // Created even when no LoginManager was found. A null inside the facade is left for it
@@ -234,7 +229,7 @@ namespace Launcher.UI
         /// </summary>
         public async UniTask BeginStopGameAsync()
         {
-            if (_gameLauncher == null || _isStoppingGame)
+            if (_launcher == null || _isStoppingGame)
             {
                 return;
             }
@@ -248,7 +243,7 @@ namespace Launcher.UI
 
             try
             {
-                await _gameLauncher.TryStopGameAsync(_stopGameCts.Token);
+                await _launcher.TryStopGameAsync(_stopGameCts.Token);
             }
             finally
             {
@@ -258,7 +253,7 @@ namespace Launcher.UI
                 {
                     _isStoppingGame = false;
                     DisposeStopGameCts();
-                    _gameLauncher.RefreshGameRunningState();
+                    _launcher.RefreshGameRunningState();
                     SetPlayLabelFromUpdateAvailability();
                 }
             }
@@ -337,7 +332,7 @@ namespace Launcher.UI
             var context = new UiPageMainStateContext(
                 _isStoppingGame,
                 _cancelRequested,
-                _gameLauncher != null && _gameLauncher.IsGameRunning(),
+                _launcher != null && _launcher.IsGameRunning(),
                 hasInstalledGameFiles,
                 _pendingPatchActionAfterCancel,
                 _updateCompleted,
@@ -597,9 +592,9 @@ namespace Launcher.UI
             CancelGameStopping();
             _presenter?.Unbind();
 
-            if (_gameLauncher != null)
+            if (_launcher != null)
             {
-                _gameLauncher.OnGameProcessStateChanged -= OnGameProcessStateChanged;
+                _launcher.OnGameProcessStateChanged -= OnGameProcessStateChanged;
             }
 
             if (_installGamePopup != null)
@@ -680,7 +675,7 @@ namespace Launcher.UI
 
         public bool IsGameRunning()
         {
-            return _gameLauncher != null && _gameLauncher.IsGameRunning();
+            return _launcher != null && _launcher.IsGameRunning();
         }
 
         public bool IsUpdateCompleted()

@@ -315,8 +315,7 @@ namespace Launcher.UI
 
         private void SetPlayLabelFromUpdateAvailability()
         {
-            var resolvedState = ResolvePlayButtonState();
-            ApplyPlayButtonState(resolvedState);
+            ApplyPlayButtonState(ResolvePlayButtonState());
         }
 
         /// <summary>

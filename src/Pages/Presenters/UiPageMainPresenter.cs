@@ -627,8 +627,7 @@ namespace Launcher.UI.Pages.Presenters
 
         private void RefreshBuildVersionText()
         {
-            string buildVersionText = ResolveBuildVersionText();
-            _view.SetBuildVersionText(buildVersionText);
+            _view.SetBuildVersionText(ResolveBuildVersionText());
         }
 
         private string ResolveBuildVersionText()
@@ -656,8 +655,8 @@ namespace Launcher.UI.Pages.Presenters
             {
                 _view.SetBuildSizeVisible(true);
 
-                long totalBytes = Math.Max(0L, _launcherFacade?.CurrentUpdateTotalBytes ?? 0L);
-                long downloadedBytes = Math.Max(0L, _launcherFacade?.CurrentUpdateDownloadedBytes ?? 0L);
+                long totalBytes = Math.Max(0L, _launcherFacade.CurrentUpdateTotalBytes);
+                long downloadedBytes = Math.Max(0L, _launcherFacade.CurrentUpdateDownloadedBytes);
                 long remainingBytes = Math.Max(0L, totalBytes - downloadedBytes);
 
                 _view.SetBuildSizeText(FormatUtility.FormatSizeDecimalCompact(remainingBytes));

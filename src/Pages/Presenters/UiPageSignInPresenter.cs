@@ -109,10 +109,9 @@ namespace Launcher.UI.Pages.Presenters
 
         private void OnLoginFailed(string errorMessage)
         {
-            string fallback = _view.DefaultLoginFailedText;
             // A null, empty or whitespace-only message is replaced by the view's default failure
             // text, so the error label is never left blank after a failure.
-            _view.SetErrorText(string.IsNullOrWhiteSpace(errorMessage) ? fallback : errorMessage);
+            _view.SetErrorText(string.IsNullOrWhiteSpace(errorMessage) ? _view.DefaultLoginFailedText : errorMessage);
             RefreshSignInButtonState();
         }
 

@@ -331,7 +331,7 @@ namespace Launcher.UI
             var context = new UiPageMainStateContext(
                 _isStoppingGame,
                 _cancelRequested,
-                _launcher != null && _launcher.IsGameRunning(),
+                IsGameRunning(),
                 hasInstalledGameFiles,
                 _pendingPatchActionAfterCancel,
                 _updateCompleted,
